@@ -61,7 +61,7 @@ namespace DalleVex.TEDS
         // ETAP 1 - acquire device, read info
         result.AcquireResult = TedsAcquisition.Acquire(teds);
         if (result.AcquireResult == null
-            || result.AcquireResult.Status != TedsAcquisitionStatus.Success
+            || result.AcquireResult.Status != TedsDataEventArgs.RunStatus.Success
             || result.AcquireResult.Family == 0) {
           result.Code = SysCheckResultCode.ScanError;
           return result;
@@ -170,7 +170,7 @@ namespace DalleVex.TEDS
         // ETAP 1 - acquire device, read info
         result.AcquireResult = TedsAcquisition.Acquire(teds);
         if (result.AcquireResult == null
-            || result.AcquireResult.Status != TedsAcquisitionStatus.Success
+            || result.AcquireResult.Status != TedsDataEventArgs.RunStatus.Success
             || result.AcquireResult.Family == 0) {
           result.Code = SysCheckResultCode.ScanError;
           return result;
