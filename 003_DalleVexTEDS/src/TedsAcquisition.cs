@@ -95,8 +95,7 @@ namespace DalleVex.TEDS
             using (new TedsRunner(teds))
             {
                 var scanData = teds.TedsScan();
-                // This test also proceeds on a failed scan when the family code is not 45.
-                if (scanData.Status != TedsDataEventArgs.RunStatus.Success && scanData.Family != 45)
+                if (scanData.Status != TedsDataEventArgs.RunStatus.Success || scanData.Family != 45)
                     return null;
 
                 var allTeds = new List<byte>();

@@ -65,9 +65,8 @@ namespace DalleVex.TEDS
                         Data = new byte[dataCount];
                         Array.Copy(data, 1, Data, 0, dataCount);
                     }
-                    // The status byte is cast as-is, so it must already be on the 0-based enum
-                    // scale.
-                    Status = (RunStatus)data[0];
+                    // The status byte is 0x80-based on the wire and RunStatus is 0-based.
+                    Status = (RunStatus)(data[0] - 0x80);
                     Family = 0;
                     Count = 0;
                     break;
