@@ -139,7 +139,8 @@ namespace MicPowerModuleApp
                 else if (obj is ReadOptions read)
                 {
                     var data = TedsAcquisition.Acquire(InitTeds(read.InputNumber));
-                    var ui = new TedsUiModel(new TedsData(data.BasicData));
+                    var teds = new TedsData(data.BasicData);
+                    var ui = new TedsUiModel(teds);
                     // The first pass finds the longest name so the second pass can right-align
                     // every name to it.
                     var length = 0;
@@ -160,6 +161,12 @@ namespace MicPowerModuleApp
                         Console.Write(keyValue.Name);
                         Console.Write(": ");
                         Console.WriteLine(keyValue.Value);
+                    }
+
+                    // Like dumpteds, an existing file of the same name is overwritten.
+                    if (!string.IsNullOrEmpty(read.FileName))
+                    {
+                        teds.Save(read.FileName, true);
                     }
                 }
                 else if (obj is VariableOptions var)
