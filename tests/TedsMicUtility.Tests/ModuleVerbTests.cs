@@ -66,7 +66,7 @@ namespace TedsMicUtility.Tests
 				StandIn.Run("loadteds", "-i", "3", "-f", file);
 				Assert.Contains("{8-21} Serial No. : 123456", StandIn.Run("teds", "-i", "3"));
 
-				StandIn.Run("dumpteds", "-i", "2", "-f", Path.Combine(device.Folder, "none.TDS"));
+				Assert.Equal(string.Empty, StandIn.Run("dumpteds", "-i", "2", "-f", Path.Combine(device.Folder, "none.TDS")));
 				Assert.False(File.Exists(Path.Combine(device.Folder, "none.TDS")));
 			}
 		}
