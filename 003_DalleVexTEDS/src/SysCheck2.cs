@@ -204,7 +204,7 @@ namespace DalleVex.TEDS
         const int fLenPlusSpaces = 1 + 1;
         var fIndex = userDataWithoutEnv.IndexOf(" f ", StringComparison.CurrentCultureIgnoreCase);
         if (fIndex != -1) {
-          userDataWithoutEnv = userDataWithoutEnv.Remove(fIndex-1, fLenPlusSpaces);
+          userDataWithoutEnv = userDataWithoutEnv.Remove(fIndex + 1, fLenPlusSpaces);
         }
         // add " f env"
         var pidIndexAdd = "Pid".Length + 1 + 6 + 1;

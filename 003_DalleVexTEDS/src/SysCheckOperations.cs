@@ -104,14 +104,12 @@ namespace DalleVex.TEDS
                 }
             }
 
-            // When indx is -1 and no throw is asked for, -1 is still less than parts.Length - 1,
-            // so the value is read from parts[0]. The caller then gets parts[0] parsed, not NaN.
             if ((indx == -1) && throwException)
             {
                 throw new Exception(String.Format(TedsUtils.SysCheckMissingValueError, refType));
             }
 
-            if (indx < (parts.Length - 1))
+            if ((indx != -1) && (indx < (parts.Length - 1)))
             {
                 return ParseOrNan(FindNextStringPart(parts, ref indx));
             }

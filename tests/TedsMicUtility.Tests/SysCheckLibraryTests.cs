@@ -59,6 +59,30 @@ namespace TedsMicUtility.Tests
 		}
 
 		[Fact]
+		public void ACheckAfterTheSineGeneratorKeepsTc2()
+		{
+			using (new StandIn())
+			{
+				Assert.Equal(SysCheck2.SysCheckResultCode.Success, SysCheck2.MakeSysCheckReference(StandIn.Input(1), new FixedLevel(94.0)).Code);
+				StandIn.Run("sinegen", "-i", "1", "-f", "500");
+				Assert.Equal(SysCheck2.SysCheckResultCode.Success, SysCheck2.RunSysCheck(StandIn.Input(1), SysCheckAcceptanceLevel.Point5dB, new FixedLevel(94.1)).Code);
+				Assert.Equal("-5.1e-7", SysCheckOperations.GetRefValue(StandIn.Input(1), "Tc2"));
+				Assert.Equal(SysCheck2.SysCheckResultCode.Success, SysCheck2.RunSysCheck(StandIn.Input(1), SysCheckAcceptanceLevel.Point5dB, new FixedLevel(94.1)).Code);
+			}
+		}
+
+		[Fact]
+		public void AMissingReferenceReadsAsNaN()
+		{
+			using (new StandIn())
+			{
+				TedsAcquisition.WriteUserData(StandIn.Input(1), "7 {: Pid 0001F9 RL 94.00 Vf 1.00 Tc 1.8e-3 Tc2 -5.1e-7 }");
+				var values = SysCheckOperations.ReadEnv(StandIn.Input(1));
+				Assert.Equal((double.NaN, double.NaN, 94.0), (values.RefTemp, values.RefPressure, values.RefLevel));
+			}
+		}
+
+		[Fact]
 		public void ValuesListTheReferencesAndTheEnvironment()
 		{
 			using (new StandIn())
