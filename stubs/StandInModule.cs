@@ -25,8 +25,7 @@ namespace MicPowerModuleStandIn
 		public StandInModule(string serialNumber, string model, string variant)
 		{
 			var kind = (PowerSupplyVariant)Enum.Parse(typeof(PowerSupplyVariant), variant);
-			// The variant's name gives its input count, e.g. Bnc4X: 4.
-			_inputs = new Ds2431[variant[variant.Length - 2] - '0'];
+			_inputs = new Ds2431[kind.InputCount()];
 			_digital = new bool[_inputs.Length];
 
 			_eeprom[0] = 0x55;
