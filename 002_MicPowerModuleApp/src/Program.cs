@@ -3,6 +3,7 @@ namespace MicPowerModuleApp
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Windows.Forms;
@@ -379,10 +380,9 @@ namespace MicPowerModuleApp
                     var mod = InitTeds(level.InputNumber);
                     if (level.Level.HasValue)
                     {
-                        // The value is sent as text with two decimals in the current culture. For
-                        // example, 94 becomes "94.00", and a culture with a decimal comma sends
-                        // "94,00".
-                        SysCheckOperations.SetRefValue(mod, "RL", level.Level.Value.ToString("F2"));
+                        // The value is sent as text with two decimals and a decimal point in every
+                        // culture. For example, 94 becomes "94.00".
+                        SysCheckOperations.SetRefValue(mod, "RL", level.Level.Value.ToString("F2", CultureInfo.InvariantCulture));
                     }
                     else
                     {
@@ -395,7 +395,7 @@ namespace MicPowerModuleApp
                     if (temp.Temp.HasValue)
                     {
                         // The temperature is sent with one decimal, e.g. 23.14 becomes "23.1".
-                        SysCheckOperations.SetRefValue(mod, "RT", temp.Temp.Value.ToString("F1"));
+                        SysCheckOperations.SetRefValue(mod, "RT", temp.Temp.Value.ToString("F1", CultureInfo.InvariantCulture));
                     }
                     else
                     {
@@ -408,7 +408,7 @@ namespace MicPowerModuleApp
                     if (pressure.Pressure.HasValue)
                     {
                         // Pressure is an int, so F1 always adds ".0", e.g. 1013 becomes "1013.0".
-                        SysCheckOperations.SetRefValue(mod, "RP", pressure.Pressure.Value.ToString("F1"));
+                        SysCheckOperations.SetRefValue(mod, "RP", pressure.Pressure.Value.ToString("F1", CultureInfo.InvariantCulture));
                     }
                     else
                     {
@@ -421,7 +421,7 @@ namespace MicPowerModuleApp
                     if (frequency.Frequency.HasValue)
                     {
                         // Frequency is an int, so 250 is sent as "250.0".
-                        SysCheckOperations.SetRefValue(mod, "RF", frequency.Frequency.Value.ToString("F1"));
+                        SysCheckOperations.SetRefValue(mod, "RF", frequency.Frequency.Value.ToString("F1", CultureInfo.InvariantCulture));
                     }
                     else
                     {

@@ -1,3 +1,4 @@
+using System;
 using Xunit;
 
 namespace TedsMicUtility.Tests
@@ -51,6 +52,11 @@ namespace TedsMicUtility.Tests
 				Assert.Equal("1000.0\n", StandIn.Run("RP", "-i", "1"));
 				Assert.Equal("500.0\n", StandIn.Run("RF", "-i", "1"));
 				Assert.Equal("1000.0\n", StandIn.Run("userval", "-i", "1", "-n", "RP"));
+
+				Environment.SetEnvironmentVariable("LC_ALL", "de_DE.UTF-8");
+				StandIn.Run("RL", "-i", "1", "92.5");
+				Environment.SetEnvironmentVariable("LC_ALL", null);
+				Assert.Equal("92.50\n", StandIn.Run("RL", "-i", "1"));
 			}
 		}
 
