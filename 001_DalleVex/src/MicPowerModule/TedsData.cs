@@ -134,7 +134,7 @@ namespace MicPowerModule
 					// Values are written as they are, so cells that begin with a formula character
 					// are not escaped.
 					csv.Configuration.SanitizeForInjection = false;
-					csv.WriteRecords(KeyValues);
+					csv.WriteRecords(KeyValues ?? new List<ITedsKeyValue>());
 				}
 			}
 		}

@@ -64,7 +64,7 @@ namespace DalleVex.Om.PpcLib.Modules
 
 			// Each page waits on this event until OnVolksReport queues a reply, so this call
 			// blocks and must not run on the thread that delivers the reports.
-			_eePromEvent = new AutoResetEvent(false);
+			_eePromEvent = _eePromEvent ?? new AutoResetEvent(false);
 			for (var page = 0; page < (eepromSize / eepromPageSize); ++page)
 			{
 				volks.SendVbCmd((byte)VbCommandId.ReadEeprom, (byte)page);
@@ -150,7 +150,7 @@ namespace DalleVex.Om.PpcLib.Modules
 			eedata[eedata.Length - 1] = 0xAA;
 
 			// format
-			eedata[1] = 0;
+			eedata[1] = MODULE_EEPROM_FORMAT;
 		}
 
 		public bool UnpackEeprom(byte[] eedata)

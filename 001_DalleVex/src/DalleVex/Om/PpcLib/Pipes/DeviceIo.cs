@@ -95,8 +95,8 @@ namespace DalleVex.Om.PpcLib.Pipes
 		[StructLayout(LayoutKind.Sequential)]
 		public struct OVERLAPPED
 		{
-			public int InternalLow;
-			public int InternalHigh;
+			public IntPtr InternalLow;
+			public IntPtr InternalHigh;
 			public int OffsetLow;
 			public int OffsetHigh;
 			public IntPtr EventHandle;
