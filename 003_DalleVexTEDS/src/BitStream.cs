@@ -100,7 +100,7 @@ namespace DalleVex.TEDS
 
             if ((bitsToPack > 0) && (bitsToPack < 8))
             {
-                byte _b = (byte) ((bitsToPack < numBitsToAdd) ? (byte) (b & (0xFF >> 8 - bitsToPack)) : b);
+                byte _b = (byte) (b & (0xFF >> 8 - Math.Min(bitsToPack, numBitsToAdd)));
                 _packedBytes[_packedBytes.Count - 1] |= (byte) (_b << 8 - bitsToPack);
                 bitsToAdd -= (byte) Math.Min(bitsToPack, numBitsToAdd);
                 _numPacked += (byte) Math.Min(bitsToPack, numBitsToAdd);
@@ -115,7 +115,7 @@ namespace DalleVex.TEDS
 
             if (bitsToAdd > 0)
             {
-                byte _b = (byte) (b >> numBitsToAdd - bitsToAdd);
+                byte _b = (byte) ((b >> numBitsToAdd - bitsToAdd) & (0xFF >> 8 - bitsToAdd));
                 _packedBytes.Add(_b);
                 _numPacked = bitsToAdd;
             }

@@ -24,7 +24,7 @@ namespace DalleVex.TEDS
         private BasicTeds _basicTeds;
 
         private readonly List<FcObject> _objects = new List<FcObject>();
-        private static string _shortName;
+        private readonly string _shortName;
 
         private const string FamilyCodeKw = "FAMILYCODE";
         private const string DeviceKw = "DEVICE";
@@ -49,21 +49,19 @@ namespace DalleVex.TEDS
         private const string EndCaseKw = "ENDCASE";
         private const string BasicTedsKw = "BASICTEDS";
         private const string EndFamilyCodeKw = "ENDFAMILYCODE";
-        private int switchIndex;
+        private readonly Stack<byte> _switchValues = new Stack<byte>();
         private bool _completed;
 
         public static FamilyCodeFile LoadFamilyCodeForDevice(int deviceId, string alternateFilePath = null)
         {
-            // Static, so the file name from the most recent load is what every instance reports in
-            // its parse and execution errors.
-            _shortName = $"0x{deviceId:X02}.fdl";
+            var shortName = $"0x{deviceId:X02}.fdl";
 
             string tedsFolder = TedsUtils.GetTedsFolder();
             if(!string.IsNullOrEmpty(alternateFilePath))
             {
                 tedsFolder = alternateFilePath;
             }
-            string filePath = Path.Combine(tedsFolder, _shortName);
+            string filePath = Path.Combine(tedsFolder, shortName);
             if (File.Exists(filePath))
             {
                 using (FileStream file = new FileStream(filePath, FileMode.Open, FileAccess.Read))
@@ -86,6 +84,7 @@ namespace DalleVex.TEDS
         /// </summary>
         public FamilyCodeFile(int deviceId, StreamReader reader)
         {
+            _shortName = $"0x{deviceId:X02}.fdl";
             _cmdIndex = 0;
             var lineNumber = 0;
             _familyData = new FamilyData();
@@ -398,21 +397,30 @@ namespace DalleVex.TEDS
 
                     _objects[_cmdIndex].Execute();
 
-                    // Remembers which byte of the current data the following CASE steps test.
+                    // Remembers the byte of the current data that the following CASE steps of this
+                    // SWITCH test, until its ENDSWITCH.
                     if (_objects[_cmdIndex] is FcSwitch)
                     {
                         var fcSwitch = (_objects[_cmdIndex] as FcSwitch);
-                        switchIndex = fcSwitch.Index;
+                        _switchValues.Push(_familyData.TempBytes[fcSwitch.Index]);
                     }
 
-                    // When the CASE value does not match, steps are passed over up to the next
-                    // ENDCASE, which is left as the current step so the increment below moves past
-                    // it.
-                    if (_objects[_cmdIndex] is FcCase && ((_objects[_cmdIndex] as FcCase).Value != _familyData.TempBytes[switchIndex]))
+                    if (_objects[_cmdIndex] is FcEndSwitch)
+                        _switchValues.Pop();
+
+                    // When the CASE value does not match, steps are passed over up to its own
+                    // ENDCASE, past any SWITCH nested in it, which is left as the current step so
+                    // the increment below moves past it.
+                    if (_objects[_cmdIndex] is FcCase && ((_objects[_cmdIndex] as FcCase).Value != _switchValues.Peek()))
                     {
+                        var nested = 0;
                         while (_cmdIndex < _objects.Count)
                         {
-                            if (_objects[_cmdIndex] is FcEndCase)
+                            if (_objects[_cmdIndex] is FcSwitch)
+                                nested++;
+                            if (_objects[_cmdIndex] is FcEndSwitch)
+                                nested--;
+                            if (_objects[_cmdIndex] is FcEndCase && nested == 0)
                             {
                                 _objects[_cmdIndex].Execute();
                                 break;
@@ -758,9 +766,7 @@ namespace DalleVex.TEDS
                 var index = 0;
                 var addr = 0;
 
-                // Matched case-sensitively here, although the parser upper-cased the keyword, so a
-                // lowercase read reaches the default and throws.
-                switch (arguments[0])
+                switch (arguments[0].ToUpperInvariant())
                 {
                     case SkipKw:
                         // SKIP takes no operands; extra tokens on the line are ignored.

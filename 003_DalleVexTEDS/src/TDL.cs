@@ -293,8 +293,8 @@ namespace DalleVex.TEDS
         /// <summary>
         /// Returns the next comma-separated field, trimmed, and moves the indexes along. Start with
         /// startIndex 0 and sepIndex -1. On the first call a "//" is not cut out. On later calls a
-        /// trailing "//" comment is removed, and once the last field is returned startIndex is set
-        /// to input.Length so loops can stop.
+        /// trailing "//" comment is removed. Once the last field is returned startIndex is set to
+        /// input.Length so loops can stop.
         /// </summary>
         internal static string GetNextField(string input, ref int startIndex, ref int sepIndex)
         {
@@ -311,11 +311,11 @@ namespace DalleVex.TEDS
                 {
                     f = f.Substring(0, commentIndex);
                 }
+            }
 
-                if (sepIndex == -1)
-                {
-                    startIndex = input.Length;
-                }
+            if (sepIndex == -1)
+            {
+                startIndex = input.Length;
             }
             return f;
         }
@@ -334,8 +334,7 @@ namespace DalleVex.TEDS
             // Units,\"V\",\"A\"" gives the name Units and the values V and A.
             Name = TdlFile.GetNextField(line, ref startIndex, ref sepIndex).Substring(line.IndexOf(' ') + 1);
             // This ends only because GetNextField sets startIndex to line.Length after the last
-            // field. An enum line with no comma gets one value, the name field itself, without the
-            // keyword cut out.
+            // field. An enum line with no comma gets no values.
             while (startIndex < line.Length)
             {
                 _values.Add(TdlFile.GetNextField(line, ref startIndex, ref sepIndex).Replace("\"", String.Empty));

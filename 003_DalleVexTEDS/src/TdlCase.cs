@@ -16,7 +16,7 @@ namespace DalleVex.TEDS
             int startIndex = 0, sepIndex = -1;
 
             // [CASE, description, bit_value]
-            Description = TdlFile.GetNextField(caseLine, ref startIndex, ref sepIndex).Split(' ')[1].Replace("\"", string.Empty);
+            Description = TdlFile.GetNextField(caseLine, ref startIndex, ref sepIndex).Substring(caseLine.IndexOf(' ') + 1).Replace("\"", string.Empty);
             BitValue = int.Parse(TdlFile.GetNextField(caseLine, ref startIndex, ref sepIndex));
         }
 

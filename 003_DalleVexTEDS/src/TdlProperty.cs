@@ -85,7 +85,7 @@ namespace DalleVex.TEDS
         public override void Read(BitStream bits, Action<string, string> addElement, Func<string, int, string> lookupEnum)
         {
             string result;
-            switch (DataType.DataType.ToUpper())
+            switch (DataType.DataType.ToUpperInvariant())
             {
                 case "DATE":
                     // The culture is forced to invariant so the short date format does not vary by

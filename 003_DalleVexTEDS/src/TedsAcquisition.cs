@@ -88,7 +88,7 @@ namespace DalleVex.TEDS
         }
         /// <summary>
         /// Returns every page including the checksum byte at each page start, or null when the scan
-        /// fails.
+        /// or a page read fails.
         /// </summary>
         public static byte[] ReadTedsMemory(this ITedsDataModule teds)
         {
@@ -102,7 +102,10 @@ namespace DalleVex.TEDS
                 var familyCodeFile = FamilyCodeFile.LoadFamilyCodeForDevice(scanData.Family, null);
                 for (int page = 0; page < familyCodeFile.Pages; page++)
                 {
-                    allTeds.AddRange(teds.ReadMemoryPage2431((byte)page, (byte)familyCodeFile.PageSize, true));
+                    var memoryBytes = teds.ReadMemoryPage2431((byte)page, (byte)familyCodeFile.PageSize, true);
+                    if (memoryBytes == null)
+                        return null;
+                    allTeds.AddRange(memoryBytes);
                 }
 
                 return allTeds.ToArray();
@@ -111,7 +114,8 @@ namespace DalleVex.TEDS
 
         /// <summary>
         /// Decodes the template, then, if the bits after it hold the selector pattern, reads the
-        /// text stored past it; anything else gives empty data with -1 indices.
+        /// text stored past it; anything else gives empty data with the indices where the selector
+        /// goes.
         /// </summary>
         public static SysCheckUserData ReadUserData(this ITedsDataModule teds, int familyCode)
         {
@@ -172,14 +176,15 @@ namespace DalleVex.TEDS
                         model = modelAndVersion
                     };
                 }
+
+                return new SysCheckUserData
+                {
+                    userData = string.Empty,
+                    selectorByteIndex = selectorByteIndex,
+                    selectorBitIndex = selectorBitIndex,
+                    model = string.Empty
+                };
             }
-            return new SysCheckUserData
-            {
-                userData = string.Empty,
-                selectorByteIndex = -1,
-                selectorBitIndex = -1,
-                model = string.Empty
-            };
         }
 
         public static string ReadUserData(this ITedsDataModule teds)
@@ -390,7 +395,8 @@ namespace DalleVex.TEDS
                 for (int page = 0; page < familyCodeFile.Pages; page++)
                 {
                     var memPage = teds.ReadMemoryPage2431((byte)page, (byte)pageSize, true);
-                    // A failed page read returns null and makes this copy throw.
+                    if (memPage == null)
+                        return false;
                     Array.Copy(memPage, 0, tempTedsMem, page * pageSize, pageSize);
                     Array.Copy(memPage, 0, allTedsBytes, page * pageSize, pageSize);
                 }

@@ -97,12 +97,13 @@ namespace TedsMicUtility.Tests
 		[Fact]
 		public void ParserTellsRequestsFromAnswers()
 		{
-			Assert.True(ParsedSysCheckUserData.ParseSysCheckUserData("text {: Pid 0001F9 env r5 RL 94.00 Env 22.5 990.1 40.2 } more", out var parsed));
+			Assert.True(ParsedSysCheckUserData.ParseSysCheckUserData("text {: Pid 0001F9 env r 5 x 6 R 7 X 8 RL 94.00 Env 22.5 990.1 40.2 } more", out var parsed));
 			Assert.Equal(0x1F9, ((LiteralInt)parsed.PidReply.Args[0]).Value);
 			Assert.False(parsed.PidCmd.Parsed);
 			Assert.True(parsed.EnvCmd.Parsed);
 			Assert.Equal(new[] { 22.5, 990.1, 40.2 }, parsed.EnvReply.Args.Cast<LiteralDouble>().Select(a => a.Value));
 			Assert.Equal(94.0, ((LiteralDouble)parsed.RL.Args[0]).Value);
+			Assert.Equal(new[] { 5, 6, 7, 8 }, new[] { parsed.RCmd, parsed.XCmd, parsed.RReply, parsed.XReply }.Select(k => ((LiteralInt)k.Args[0]).Value));
 
 			Assert.False(ParsedSysCheckUserData.ParseSysCheckUserData("no block", out _));
 		}

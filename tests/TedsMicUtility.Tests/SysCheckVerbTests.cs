@@ -72,6 +72,9 @@ namespace TedsMicUtility.Tests
 				StandIn.Run("userdata", "-i", "1", "-c");
 				Assert.Equal("\n", StandIn.Run("userdata", "-i", "1"));
 				Assert.Equal("For write only mode use: -d \"<userdata>\" -o -i<input>\n", StandIn.Run("userdata", "-i", "1", "-o"));
+
+				Assert.Equal("first note\n", StandIn.Run("userdata", "-i", "3", "-d", "first note"));
+				Assert.Contains("SN:654321", StandIn.Run("list", "-t"));
 			}
 		}
 

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using DalleVex.TEDS;
 using MicPowerModule;
 using Xunit;
@@ -45,6 +46,45 @@ namespace TedsMicUtility.Tests
 			fdl.LoadData(page);
 			Assert.ThrowsAny<Exception>(() => fdl.NexCommand());
 			Assert.False(fdl.IsComplete);
+		}
+
+		[Fact]
+		public void OnlyTheCaseOfTheSwitchedByteRuns()
+		{
+			var script = "FAMILYCODE 0x2D\nDEVICE \"2431\"\nPAGES 4\nPAGESIZE 32\nSTARTCMD\nREAD 1\nENDCMD\nSWITCH 0\n" +
+				"CASE 1\nSTARTCMD\nREAD 2\nENDCMD\nENDCASE\nCASE 2\nSTARTCMD\nREAD 3\nENDCMD\nENDCASE\nENDSWITCH\n" +
+				"BASICTEDS\nADDTOBYTES\nENDFAMILYCODE\n";
+			var fdl = new FamilyCodeFile(0x2D, new StreamReader(new MemoryStream(System.Text.Encoding.ASCII.GetBytes(script))));
+			fdl.NexCommand();
+			fdl.LoadData(new byte[] { 1 });
+			Assert.Equal(new byte[] { (byte)'R', 2 }, fdl.NexCommand());
+			fdl.LoadData(new byte[] { 2, 0 });
+			fdl.NexCommand();
+			Assert.True(fdl.IsComplete);
+			Assert.Equal(new byte[] { 2, 0 }, fdl.GetBytes);
+		}
+
+		[Fact]
+		public void PackedBitsKeepOnlyTheirWidth()
+		{
+			var packer = new BitStreamPacker();
+			packer.AddBits(0x01, 1);
+			packer.AddBits(0xFE, 1);
+			packer.AddBits(0x00, 5);
+			packer.AddBits(0xFF, 3);
+			Assert.Equal(new byte[] { 0x81, 0x03 }, packer.ToArray());
+		}
+
+		[Fact]
+		public async Task AnEnumerationOfOneValueIsRead()
+		{
+			var folder = Path.Combine(Path.GetTempPath(), "tdl-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "90.tdl"), "TEMPLATE 0,0,90,\"Test\"\nENUMERATE Units,\"V\"\n%Unit,\"Unit\",CAL,1,Units,\"%s\",\"\"\nENDTEMPLATE\n");
+			var load = Task.Run(() => TdlFile.LoadTdlForDevice(90, folder));
+			Assert.Same(load, await Task.WhenAny(load, Task.Delay(5000)));
+			Directory.Delete(folder, true);
+			Assert.Equal("V", (await load).ParseDataBlock(new BitStream(new byte[] { 0 }))[0, 1]);
 		}
 
 		[Fact]

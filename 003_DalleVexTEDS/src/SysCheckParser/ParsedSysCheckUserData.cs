@@ -26,7 +26,7 @@ namespace DalleVex.TEDS.SysCheckParser
         public Keyword GCmd = new Keyword("g", new LiteralInt());
         public Keyword BCmd = new Keyword("b", new LiteralInt());
         [SuppressMessage("ReSharper","InconsistentNaming")]
-        public Keyword XCmd = new Keyword("r", new LiteralInt());
+        public Keyword XCmd = new Keyword("x", new LiteralInt());
 
 
         // Output Keywords
@@ -42,7 +42,7 @@ namespace DalleVex.TEDS.SysCheckParser
         public Keyword GReply = new Keyword("G", new LiteralInt());
         public Keyword BReply = new Keyword("B", new LiteralInt());
         [SuppressMessage("ReSharper","InconsistentNaming")]
-        public Keyword XReply = new Keyword("R", new LiteralInt());
+        public Keyword XReply = new Keyword("X", new LiteralInt());
         public Keyword RL = new Keyword("RL", new LiteralDouble());
         public Keyword RF = new Keyword("RF", new LiteralDouble());
         public Keyword RT = new Keyword("RT", new LiteralDouble());
