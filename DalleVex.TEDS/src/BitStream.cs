@@ -100,26 +100,26 @@ namespace DalleVex.TEDS
 
             if ((bitsToPack > 0) && (bitsToPack < 8))
             {
-                byte _b = (byte) (b & (0xFF >> 8 - Math.Min(bitsToPack, numBitsToAdd)));
-                _packedBytes[_packedBytes.Count - 1] |= (byte) (_b << 8 - bitsToPack);
-                bitsToAdd -= (byte) Math.Min(bitsToPack, numBitsToAdd);
-                _numPacked += (byte) Math.Min(bitsToPack, numBitsToAdd);
+                byte lowBits = (byte) (b & (0xFF >> 8 - Math.Min(bitsToPack, numBitsToAdd)));
+                _packedBytes[_packedBytes.Count - 1] |= (byte) (lowBits << 8 - bitsToPack);
+                bitsToAdd -= Math.Min(bitsToPack, numBitsToAdd);
+                _numPacked += Math.Min(bitsToPack, numBitsToAdd);
             }
             else if (bitsToPack == 8)
             {
-                byte b2 = (byte) (b & (0xFF >> 8 - numBitsToAdd));
-                _packedBytes.Add(b2);
+                byte newByte = (byte) (b & (0xFF >> 8 - numBitsToAdd));
+                _packedBytes.Add(newByte);
                 bitsToAdd -= numBitsToAdd;
                 _numPacked += numBitsToAdd;
             }
 
             if (bitsToAdd > 0)
             {
-                byte _b = (byte) ((b >> numBitsToAdd - bitsToAdd) & (0xFF >> 8 - bitsToAdd));
-                _packedBytes.Add(_b);
+                byte spilledBits = (byte) ((b >> numBitsToAdd - bitsToAdd) & (0xFF >> 8 - bitsToAdd));
+                _packedBytes.Add(spilledBits);
                 _numPacked = bitsToAdd;
             }
-            _numPacked = (byte)(_numPacked % 8);
+            _numPacked = _numPacked % 8;
         }
 
         public byte[] ToArray()

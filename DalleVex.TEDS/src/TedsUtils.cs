@@ -80,8 +80,8 @@ namespace DalleVex.TEDS
             // missing field and an absent table look the same to the caller.
             if (!string.IsNullOrEmpty(key) && data != null)
             {
-                var size2 = data.GetLength(0);
-                for (var i = 0; i < size2; i++)
+                var rows = data.GetLength(0);
+                for (var i = 0; i < rows; i++)
                 {
                     // The match is a prefix test, ordinal under the current culture, and the first
                     // matching row wins. Labels sharing a prefix must therefore be ordered so the

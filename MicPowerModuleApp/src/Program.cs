@@ -170,13 +170,13 @@ namespace MicPowerModuleApp
                         teds.Save(read.FileName, true);
                     }
                 }
-                else if (obj is VariableOptions var)
+                else if (obj is VariableOptions variable)
                 {
-                    var data = TedsAcquisition.Acquire(InitTeds(var.InputNumber));
+                    var data = TedsAcquisition.Acquire(InitTeds(variable.InputNumber));
                     var ui = new TedsUiModel(new TedsData(data.BasicData));
 
                     // -l wins over -v when both are given. With neither, nothing is printed.
-                    if (var.ListVariables)
+                    if (variable.ListVariables)
                     {
                         // A null list means the TEDS data produced no fields at all, which is
                         // different from an empty list.
@@ -192,15 +192,15 @@ namespace MicPowerModuleApp
                             }
                         }
                     }
-                    else if (!string.IsNullOrEmpty(var.Variable))
+                    else if (!string.IsNullOrEmpty(variable.Variable))
                     {
                         // This is a case-sensitive prefix match, so one -v value can return
                         // several fields. For example, "Cal" matches both "CalDate" and
                         // "CalValue".
-                        var values = ui.KeyValues?.FindAll(k => k.Name.StartsWith(var.Variable));
+                        var values = ui.KeyValues?.FindAll(k => k.Name.StartsWith(variable.Variable));
                         if (values == null || values.Count == 0)
                         {
-                            Console.WriteLine(Properties.Resources.NoVariableFound, var.Variable);
+                            Console.WriteLine(Properties.Resources.NoVariableFound, variable.Variable);
                         }
                         else
                         {
@@ -238,7 +238,7 @@ namespace MicPowerModuleApp
                                     // A value above FF or a non-hex character throws here. Because
                                     // of that, nothing is written to the microphone unless the
                                     // whole file parses.
-                                    bytes.Add(byte.Parse(line.Substring(2), System.Globalization.NumberStyles.HexNumber));
+                                    bytes.Add(byte.Parse(line.Substring(2), NumberStyles.HexNumber));
                                 }
                             }
 

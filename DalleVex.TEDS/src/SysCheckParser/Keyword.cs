@@ -32,14 +32,14 @@ namespace DalleVex.TEDS.SysCheckParser
                 {
                     if (Args != null)
                     {
-                        var var = true;
+                        var allParsed = true;
                         foreach (Argument arg in Args)
                         {
                             // Arguments are read from the tokens right after the keyword. The
                             // first failure stops parsing and leaves Parsed false, though earlier
                             // arguments may already hold values.
-                            var &= arg.Parse(tokenizer);
-                            if (!var)
+                            allParsed &= arg.Parse(tokenizer);
+                            if (!allParsed)
                             {
                                 return false;
                             }
