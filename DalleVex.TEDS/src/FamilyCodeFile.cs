@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using DalleVex.TEDS.Properties;
 
 namespace DalleVex.TEDS
@@ -74,7 +73,7 @@ namespace DalleVex.TEDS
             }
             // A missing file for the id is reported as an unsupported device rather than as an I/O
             // error.
-            throw new Exception($"{string.Format(Resources.TedsDeviceNotSupported, filePath)}");
+            throw new Exception(string.Format(Resources.TedsDeviceNotSupported, filePath));
         }
 
         /// <summary>
@@ -107,7 +106,7 @@ namespace DalleVex.TEDS
                     // A blank line passes through untouched; it then splits to one empty token and
                     // is rejected as an unknown keyword.
                     if (!string.IsNullOrEmpty(line))
-                        line = line.TrimStart(new char[] { });
+                        line = line.TrimStart();
 
                     // Lines starting with "//" are comments and are not counted as keywords, but
                     // they still advance lineNumber.
@@ -148,7 +147,7 @@ namespace DalleVex.TEDS
                                 // contain spaces; the text between the first pair of quotes is
                                 // taken.
                                 var val = line.Split('"');
-                                if (val.Count() < 2)
+                                if (val.Length < 2)
                                     throw new Exception(MissingArgument(keyword));
 
                                 Description = val[1];
@@ -172,13 +171,11 @@ namespace DalleVex.TEDS
                                 break;
                             case ClearCsKw:
                                 ArgumentCountCheck(keyword, argCount);
-                                var clearCs = new FcClearCs(_familyData);
-                                _objects.Add(clearCs);
+                                _objects.Add(new FcClearCs(_familyData));
                                 break;
                             case AddToCsKw:
                                 ArgumentCountCheck(keyword, argCount);
-                                var addToCs = new FcAddToCs(_familyData);
-                                _objects.Add(addToCs);
+                                _objects.Add(new FcAddToCs(_familyData));
                                 break;
                             case VerifyCsKw:
                                 ArgumentCountCheck(keyword, argCount);
@@ -186,20 +183,16 @@ namespace DalleVex.TEDS
                                 break;
                             case AddtoBytesKw:
                                 ArgumentCountCheck(keyword, argCount);
-                                var addToBytes1 = new FcAddToBytes(_familyData);
-                                _objects.Add(addToBytes1);
+                                _objects.Add(new FcAddToBytes(_familyData));
                                 addToBytes = true;
                                 break;
                             case SkipBytesKw:
                                 ArgumentCountCheck(keyword, argCount, 1);
-                                var bytesToSkip = ParseInt(tokens[1]);
-                                var skipCmd = new FcSkipBytes(_familyData, bytesToSkip);
-                                _objects.Add(skipCmd);
+                                _objects.Add(new FcSkipBytes(_familyData, ParseInt(tokens[1])));
                                 break;
                             case ClearBytesKw:
                                 ArgumentCountCheck(keyword, argCount);
-                                var fcClearBytes = new FcClearBytes(_familyData);
-                                _objects.Add(fcClearBytes);
+                                _objects.Add(new FcClearBytes(_familyData));
                                 break;
                             case StartCmdKw:
                                 ArgumentCountCheck(keyword, argCount);
@@ -234,8 +227,7 @@ namespace DalleVex.TEDS
                                 ArgumentCountCheck(keyword, argCount, 1);
                                 // The argument is an index into the most recently loaded data; the
                                 // byte found there is compared with each CASE value at run time.
-                                var fcSwitch = new FcSwitch(ParseInt(tokens[1]), _familyData);
-                                _objects.Add(fcSwitch);
+                                _objects.Add(new FcSwitch(ParseInt(tokens[1]), _familyData));
                                 needsSwitchParent = true;
                                 switchLevel++;
                                 break;
@@ -256,22 +248,19 @@ namespace DalleVex.TEDS
                                 }
                                 else
                                 {
-                                    var fcCase = new FcCase(ParseInt(tokens[1]));
-                                    _objects.Add(fcCase);
+                                    _objects.Add(new FcCase(ParseInt(tokens[1])));
                                     needsSwitchParent = false;
                                     switchIsActive = false;
                                 }
                                 break;
                             case EndCaseKw:
                                 ArgumentCountCheck(keyword, argCount);
-                                var fcEndCase = new FcEndCase();
-                                _objects.Add(fcEndCase);
+                                _objects.Add(new FcEndCase());
                                 needsSwitchParent = true;
                                 break;
                             case BasicTedsKw:
                                 ArgumentCountCheck(keyword, argCount);
-                                var fcData = new FcBasicTeds(_familyData);
-                                _objects.Add(fcData);
+                                _objects.Add(new FcBasicTeds(_familyData));
                                 basicTeds = true;
                                 break;
                             case EndFamilyCodeKw:

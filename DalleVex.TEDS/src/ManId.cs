@@ -12,7 +12,7 @@ namespace DalleVex.TEDS
             {
                 tedsFolder = alternateFilePath;
             }
-            string filePath = Path.Combine(tedsFolder, $"manid.xdl");
+            string filePath = Path.Combine(tedsFolder, "manid.xdl");
             if (File.Exists(filePath))
             {
                 // Looks for a line such as "0x1A, Name" with hex in upper or lower case, and

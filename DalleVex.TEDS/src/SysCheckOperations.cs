@@ -353,7 +353,7 @@ namespace DalleVex.TEDS
             using (new TedsRunner(teds))
             {
                 TedsDataEventArgs initialMicData = teds.TedsScan();
-                if ((initialMicData.Status != 0) || (initialMicData.Family == 0))
+                if ((initialMicData.Status != TedsDataEventArgs.RunStatus.Success) || (initialMicData.Family == 0))
                 {
                     throw new Exception(TedsUtils.SysCheckCommandError);
                 }
@@ -703,7 +703,7 @@ namespace DalleVex.TEDS
                 //Scan tedsMic connected to the addr
                 e = teds.TedsScan();
 
-                if ((e.Status != 0) || (e.Family == 0))
+                if ((e.Status != TedsDataEventArgs.RunStatus.Success) || (e.Family == 0))
                 {
                     throw new Exception(TedsUtils.SysCheckCommandError);
                 }
@@ -741,7 +741,7 @@ namespace DalleVex.TEDS
             using (new TedsRunner(teds))
             {
                 TedsDataEventArgs e = teds.TedsScan();
-                if ((e.Status != 0) || (e.Family == 0))
+                if ((e.Status != TedsDataEventArgs.RunStatus.Success) || (e.Family == 0))
                 {
                     throw new Exception(TedsUtils.SysCheckCommandError);
                 }
@@ -761,7 +761,7 @@ namespace DalleVex.TEDS
             using (new TedsRunner(teds))
             {
                 TedsDataEventArgs e = teds.TedsScan();
-                if ((e.Status != 0) || (e.Family == 0))
+                if ((e.Status != TedsDataEventArgs.RunStatus.Success) || (e.Family == 0))
                 {
                     throw new Exception(TedsUtils.SysCheckCommandError);
                 }
@@ -780,7 +780,7 @@ namespace DalleVex.TEDS
             using (new TedsRunner(teds))
             {
                 TedsDataEventArgs e = teds.TedsScan();
-                if ((e.Status != 0) || (e.Family == 0))
+                if ((e.Status != TedsDataEventArgs.RunStatus.Success) || (e.Family == 0))
                 {
                     throw new Exception(TedsUtils.SysCheckCommandError);
                 }
@@ -794,7 +794,7 @@ namespace DalleVex.TEDS
             using (new TedsRunner(teds))
             {
                 TedsDataEventArgs tedsData = teds.TedsScan();
-                if ((tedsData.Status != 0) || (tedsData.Family == 0))
+                if ((tedsData.Status != TedsDataEventArgs.RunStatus.Success) || (tedsData.Family == 0))
                 {
                     throw new Exception(TedsUtils.SysCheckCommandError);
                 }
@@ -808,7 +808,7 @@ namespace DalleVex.TEDS
             using (new TedsRunner(teds))
             {
                 TedsDataEventArgs tedsData = teds.TedsScan();
-                if ((tedsData.Status != 0) || (tedsData.Family == 0))
+                if ((tedsData.Status != TedsDataEventArgs.RunStatus.Success) || (tedsData.Family == 0))
                 {
                     throw new Exception(TedsUtils.SysCheckMicNotFound);
                 }

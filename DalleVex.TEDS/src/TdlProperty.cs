@@ -90,7 +90,7 @@ namespace DalleVex.TEDS
                 case "DATE":
                     // The culture is forced to invariant so the short date format does not vary by
                     // machine, then restored; an exception in between would leave it switched.
-                    var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+                    var culture = Thread.CurrentThread.CurrentCulture;
                     Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
                     var d = new DateTime(1998, 1, 1);
                     // The stored value counts days from the first of January 1998, so 10 gives 11

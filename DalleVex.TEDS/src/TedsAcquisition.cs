@@ -125,8 +125,7 @@ namespace DalleVex.TEDS
                 if (!res.Valid)
                     throw new Exception(TedsUtils.SysCheckCommandError);
 
-                string model = string.Empty;
-                model = res.Teds.LookupVariable(TedsUtils.TedsModelNumber);
+                string model = res.Teds.LookupVariable(TedsUtils.TedsModelNumber);
 
                 if (res.Family != 45)
                     throw new Exception(TedsUtils.SysCheckCommandError);
@@ -156,13 +155,12 @@ namespace DalleVex.TEDS
                     }
 
                     var userDataStream = captureBits.AddBytes(allTeds.ToArray());
-                    string modelAndVersion = string.Empty;
                     var versionLetter = res.Teds.LookupVariable(TedsUtils.TedsVersionLetter);
                     // Version digits map 1 to 'A', so 2 gives 'B'.
                     char tedsVersionLetter = (char)('A' + byte.Parse(versionLetter) - 1);
                     var versionNumber = res.Teds.LookupVariable(TedsUtils.TedsVersionNumber);
                     char tedsVersionNumber = (char)('A' + byte.Parse(versionNumber) - 1);
-                    modelAndVersion = $"{model}{tedsVersionLetter}{tedsVersionNumber}";
+                    string modelAndVersion = $"{model}{tedsVersionLetter}{tedsVersionNumber}";
 
                     // Reads only whole 7-bit characters; for example 53 remaining bits read 49,
                     // which is 7 chars, and zero chars are dropped.
@@ -473,7 +471,7 @@ namespace DalleVex.TEDS
                 allTedsBytes[i] = 0; // hopefully recalcing the checksums can't fail this.
 
             // calc checksum bytes
-            for (int page = 0; page < (int)familyCodeFile.Pages; page++)
+            for (int page = 0; page < familyCodeFile.Pages; page++)
             {
                 // Recomputed for every page after the text change so each page again sums to zero.
                 allTedsBytes[pageSize * page] = ComputeCheckSum(allTedsBytes, page * pageSize + 1, pageSize - 1);

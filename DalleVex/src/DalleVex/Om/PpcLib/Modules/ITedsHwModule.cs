@@ -1,4 +1,3 @@
-using DalleVex.Om.PpcLib.Modules;
 using DalleVex.TEDS;
 
 namespace DalleVex.Om.PpcLib.Modules
